@@ -81,6 +81,10 @@ public sealed partial record AppConfig
     [JsonIgnore]
     public bool IsConfigured => Target is not null;
 
+    /// <summary>True when an effective appId is set, so recordings can be reported and uploaded.</summary>
+    [JsonIgnore]
+    public bool CanUpload => EffectiveAppId is not null;
+
     /// <summary>The effective backend app id: the manual target's id if using one, else the resolved <c>appId</c>.</summary>
     [JsonIgnore]
     public int? EffectiveAppId => IsUsingManualTarget && ManualTarget!.AppId is { } manualAppId

@@ -92,6 +92,9 @@ public sealed class SessionStateMachine
 		return transition;
 	}
 
+	/// <summary>Whether <paramref name="trigger"/> would be accepted in the current <see cref="State"/>.</summary>
+	public bool CanFire(SessionTrigger trigger) => Next(State, trigger) is not null;
+
 	/// <summary>
 	/// The transition table itself, as one static arrow switch.
 	/// </summary>
@@ -173,10 +176,10 @@ public sealed class SessionStateMachine
 	/// </summary>
 	public static UiState ToUiState(SessionState state) => state switch
 	{
-		SessionState.Unconfigured => UiState.NotConfigured,
+		SessionState.Unconfigured => UiState.Setup,
 		SessionState.Idle or SessionState.Armed or SessionState.Finalizing
 			or SessionState.Discarded or SessionState.Queued or SessionState.Done
-			or SessionState.WindowFound => UiState.WaitingForGame,
+			or SessionState.WindowFound => UiState.Ready,
 		SessionState.Recording or SessionState.TierProbe => UiState.Recording,
 		SessionState.Uploading => UiState.Uploading,
 		SessionState.Paused => UiState.Paused,

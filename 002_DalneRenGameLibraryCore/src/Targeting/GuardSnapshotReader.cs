@@ -55,7 +55,7 @@ public static class GuardSnapshotReader
             CapturedMonitorBounds: monitorBounds,
             ExclusiveFullscreenActive: ReadExclusiveFullscreen(),
             TargetIsMinimized: PInvoke.IsIconic(hwnd),
-            TargetIsDestroyedOrCloaked: PInvoke.IsIconic(hwnd)
+            TargetIsDormant: PInvoke.IsIconic(hwnd)
                 || !PInvoke.IsWindowVisible(hwnd)
                 || WindowEnumerator.IsCloaked(hwnd));
     }
@@ -130,7 +130,7 @@ public static class GuardSnapshotReader
             CapturedMonitorBounds: default,
             ExclusiveFullscreenActive: false,
             TargetIsMinimized: false,
-            TargetIsDestroyedOrCloaked: false);
+            TargetIsDormant: false);
 
     private static unsafe nint ToHandle(HWND hwnd) => (nint)hwnd.Value;
 

@@ -272,8 +272,8 @@ public sealed class UploadWorker : IDisposable
             if (outcome == ItemOutcome.Completed)
             {
                 _queue.Remove(current,
-                    deleteFile: !_keepLocalCopies(),
-                    moveFileTo: _keptRecordingsDirectory);
+                    deleteRecording: !_keepLocalCopies(),
+                    moveKeptRecordingTo: _keptRecordingsDirectory);
                 return ItemOutcome.Completed;
             }
 
