@@ -143,6 +143,41 @@ public partial class MainWindow : Window
 
     private void OnSubmitClick(object sender, RoutedEventArgs e) => _ = SubmitAsync();
 
+    private void OnClearClick(object sender, RoutedEventArgs e) => _guard.Run("clear the configuration", _viewModel.ClearConfiguration);
+
+    private void OnPauseClick(object sender, RoutedEventArgs e) => _guard.Run("pause", _viewModel.Pause);
+
+    private void OnResumeClick(object sender, RoutedEventArgs e) => _guard.Run("resume", _viewModel.Resume);
+
+    private void OnStopClick(object sender, RoutedEventArgs e) => _guard.Run("open the stop dialog", _viewModel.OpenStopDialog);
+
+    private void OnStopAndUploadClick(object sender, RoutedEventArgs e) => _guard.Run("stop and upload", StopAndKeepRecording);
+
+    private void OnStopAndDiscardClick(object sender, RoutedEventArgs e) => _guard.Run("stop and discard", StopAndDiscardRecording);
+
+    private void OnCancelStopClick(object sender, RoutedEventArgs e) => _guard.Run("close the stop dialog", _viewModel.CloseStopDialog);
+
+    private void OnDismissErrorClick(object sender, RoutedEventArgs e) => _guard.Run("dismiss the error", _viewModel.DismissError);
+
+    private void OnDismissFaultClick(object sender, RoutedEventArgs e) => _guard.Run("dismiss the contained fault", _viewModel.DismissContainedFault);
+
+    /// <summary>Hides a notice for the rest of this run; what it reports is unchanged.</summary>
+    private void OnDismissNoticeClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Parent: DockPanel { Parent: Border notice } })
+        {
+            notice.Visibility = Visibility.Collapsed;
+        }
+    }
+
+    private void OnSettingsClick(object sender, RoutedEventArgs e) => _guard.Run("open the settings", _viewModel.OpenSettings);
+
+    private void OnRevealClick(object sender, RoutedEventArgs e) => _guard.Run("reveal the recordings", RevealRecordings);
+
+    private void OnMinimizeClick(object sender, RoutedEventArgs e) => MinimizeWindow();
+
+    private void OnCloseClick(object sender, RoutedEventArgs e) => CloseWindow();
+
     private async Task SubmitAsync()
     {
         try

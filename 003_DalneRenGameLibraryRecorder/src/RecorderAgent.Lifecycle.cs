@@ -92,7 +92,7 @@ internal sealed partial class RecorderAgent
         CachedAppDetails? previous = Config.AppDetails;
 
         var target = details.WindowsTarget?.ToCriteria()
-            ?? new TargetCriteria(processName: null, windowTitle: null);
+            ?? new TargetCriteria(ProcessName: null, TitlePattern: null);
 
         bool settingsChanged =
             previous?.Target != target
@@ -301,7 +301,7 @@ internal sealed partial class RecorderAgent
                     devices, AgentPaths.Recordings, frameRate, bitrate, _logger,
                     preferMatrixConversion: matrix, preferFragmentedContainer: fragmented,
                     preferCbrRateControl: cbrRateControl);
-            })).ConfigureAwait(true);
+            }, null)).ConfigureAwait(true);
 
         if (result is null || _disposed)
         {
@@ -391,7 +391,7 @@ internal sealed partial class RecorderAgent
 
         AppDetails details = result.Value;
         TargetCriteria target = details.WindowsTarget?.ToCriteria()
-            ?? new TargetCriteria(processName: null, windowTitle: null);
+            ?? new TargetCriteria(ProcessName: null, TitlePattern: null);
 
         AppConfig updated = Config with
         {

@@ -129,11 +129,11 @@ internal sealed partial class RecorderAgent : IDisposable
         _api = new GameLibraryApiClient(Config.Backend.EffectiveBaseAddress, logger);
         DeviceIdentifier = DeviceId.ForThisMachine(logger);
         _uploads = new UploadWorker(_queue, _api, DescribeDevice, logger: logger,
-            urlExpiryMargin: Config.Upload.UrlExpiryMargin,
-            grossStallLimit: Config.Upload.EffectiveStallTimeout,
-            deadline: Config.Upload.EffectiveMaxUploadDuration,
+            expiryMargin: Config.Upload.UrlExpiryMargin,
+            stallTimeout: Config.Upload.EffectiveStallTimeout,
+            maxUploadDuration: Config.Upload.EffectiveMaxUploadDuration,
             keepLocalCopies: () => Config.KeepLocalCopies,
-            archiveDirectory: AgentPaths.Recordings);
+            keptRecordingsDirectory: AgentPaths.Recordings);
         _uploads.UploadProgress += OnUploadProgress;
 
         _updater = new UpdateService(_api, AgentPaths.Updates, Version,
@@ -142,7 +142,7 @@ internal sealed partial class RecorderAgent : IDisposable
         _machine = new SessionStateMachine(logger: logger);
         _machine.Transitioned += OnTransitioned;
 
-        _watcher = new TargetWatcher(logger, sweepInterval: Config.Watcher.EffectiveSweepInterval);
+        _watcher = new TargetWatcher(logger, interval: Config.Watcher.EffectiveSweepInterval);
         _watcher.TargetAcquired += OnTargetAcquired;
         _watcher.TargetLost += OnTargetLost;
     }
@@ -198,9 +198,9 @@ internal sealed partial class RecorderAgent : IDisposable
     /// Stop button.
     /// </summary>
     internal bool CanPause =>
-        _machine.CanFire(SessionTrigger.PauseRequested) && _userStop is null;
+        _machine.CanFire(SessionTrigger.Paused) && _userStop is null;
 
-    internal bool CanResume => _machine.CanFire(SessionTrigger.ResumeRequested);
+    internal bool CanResume => _machine.CanFire(SessionTrigger.Resumed);
 
     /// <summary>
     /// True while a recording is running that is not already stopping and no manual stop is settling.
@@ -376,7 +376,7 @@ internal sealed partial class RecorderAgent : IDisposable
 
         if (_machine.State == SessionState.Error)
         {
-            _machine.Fire(SessionTrigger.Dismissed);
+            _machine.Fire(SessionTrigger.Reset);
         }
 
         ReacquireNow("an error was dismissed");
@@ -422,7 +422,7 @@ internal sealed partial class RecorderAgent : IDisposable
         _logger.Info(LogCategory, "pausing: the tester asked the agent to stop watching");
         _watcher.Stop();
 
-        if (!_machine.Fire(SessionTrigger.PauseRequested).Accepted)
+        if (!_machine.Fire(SessionTrigger.Paused).Accepted)
         {
             _logger.Warning(LogCategory,
                 $"pause was refused from {_machine.State}; the watcher is stopped");
@@ -483,7 +483,7 @@ internal sealed partial class RecorderAgent : IDisposable
         ReleaseQueuedSession();
 
         // A discarded manual stop is not a request to record again.
-        if (!_machine.Fire(SessionTrigger.PauseRequested).Accepted)
+        if (!_machine.Fire(SessionTrigger.Paused).Accepted)
         {
             _logger.Warning(LogCategory,
                 $"could not enter Paused from {_machine.State} after a discarded manual stop; the watcher is " +
@@ -499,7 +499,7 @@ internal sealed partial class RecorderAgent : IDisposable
         ReleaseQueuedSession();
 
         // Whatever put the machine outside Idle stays on screen rather than being replaced.
-        if (_machine.State != SessionState.Idle)
+        if (_machine.State != SessionState.Armed)
         {
             _logger.Warning(LogCategory,
                 $"the manual stop (Upload) has settled in {_machine.State}, so the agent is not re-armed; " +
@@ -546,7 +546,7 @@ internal sealed partial class RecorderAgent : IDisposable
 
             if (_machine.State != SessionState.Unconfigured)
             {
-                _machine.Fire(SessionTrigger.ConfigurationCleared);
+                _machine.Fire(SessionTrigger.Unconfigured);
             }
 
             return;
@@ -554,18 +554,18 @@ internal sealed partial class RecorderAgent : IDisposable
 
         if (_machine.State == SessionState.Error)
         {
-            _machine.Fire(SessionTrigger.Dismissed);
+            _machine.Fire(SessionTrigger.Reset);
             _lastError = null;
         }
 
         if (_machine.State == SessionState.Unconfigured)
         {
-            _machine.Fire(SessionTrigger.ConfigurationSaved);
+            _machine.Fire(SessionTrigger.Configured);
         }
 
         if (_machine.State == SessionState.Paused)
         {
-            _machine.Fire(SessionTrigger.ResumeRequested);
+            _machine.Fire(SessionTrigger.Resumed);
         }
 
         if (!_watcher.Start(Config.Target, Config.AdoptRunningTarget))
@@ -578,9 +578,9 @@ internal sealed partial class RecorderAgent : IDisposable
             return;
         }
 
-        if (_machine.State == SessionState.Watching)
+        if (_machine.State == SessionState.Idle)
         {
-            _machine.Fire(SessionTrigger.TargetAbsent);
+            _machine.Fire(SessionTrigger.WatcherStarted);
         }
 
         ReacquireNow("the configuration changed");
@@ -669,7 +669,7 @@ internal sealed partial class RecorderAgent : IDisposable
             _sessionFile = file;
             RecordingStartedAt = DateTimeOffset.Now;
             EncoderName = session.EncoderName;
-            _machine.Fire(SessionTrigger.CaptureStarted);
+            _machine.Fire(SessionTrigger.RecordingStarted);
 
             _logger.Info(LogCategory,
                 $"recording {target.ExecutableName} {targetAppVersion ?? "(no version)"} " +
@@ -686,7 +686,7 @@ internal sealed partial class RecorderAgent : IDisposable
             DiscardFailedStart(session, file);
 
             _logger.Info(LogCategory, "target vanished before capture started: " + ex.Message);
-            _machine.Fire(SessionTrigger.TargetDisappeared);
+            _machine.Fire(SessionTrigger.TargetLost);
             StampSessionId(null);
             Raise();
         }
@@ -724,7 +724,7 @@ internal sealed partial class RecorderAgent : IDisposable
             SessionStartInfo? info = await Task.Run(
                 () => SessionStartInfoFactory.ForNewRecording(
                     config, DescribeDevice(), WindowsDeviceProbe.DescribeNetworkType(_logger),
-                    SessionFiler.AgentVersion, targetAppVersion),
+                    Version, targetAppVersion),
                 shutdown).ConfigureAwait(false);
 
             if (info is null)
@@ -921,9 +921,9 @@ internal sealed partial class RecorderAgent : IDisposable
     /// <summary>Leaves ReadyToUpload once the session's file has been handed on.</summary>
     private void ReleaseQueuedSession()
     {
-        if (_machine.State == SessionState.ReadyToUpload)
+        if (_machine.State == SessionState.Queued)
         {
-            _machine.Fire(SessionTrigger.Dismissed);
+            _machine.Fire(SessionTrigger.Reset);
         }
     }
 
@@ -1041,7 +1041,7 @@ internal sealed partial class RecorderAgent : IDisposable
         _lastError = message;
         // Said in English: this line goes to a log an engineer reads.
         _logger.Error(LogCategory, message.InEnglish());
-        if (!_machine.Fire(SessionTrigger.Faulted).Accepted)
+        if (!_machine.Fire(SessionTrigger.FaultOccurred).Accepted)
         {
             _logger.Warning(LogCategory,
                 $"fault reported while {_machine.State}, which has no transition into Error; " +
@@ -1079,7 +1079,7 @@ internal sealed partial class RecorderAgent : IDisposable
     /// </summary>
     private static readonly TimeSpan IdleRecheckInterval = TimeSpan.FromMinutes(1);
     private static readonly TimeSpan MaxIdleWait = TimeSpan.FromMinutes(30);
-    private void NotifyChanged() =>
+    private void Raise() =>
             Changed?.Invoke();
     private void DisposeCurrentSession() =>
                 _session?.Dispose();

@@ -575,6 +575,35 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
 
     internal void DismissContainedFault() => _agent.DismissContainedFault();
 
+    /// <summary>
+    /// Tells the bindings that everything may have changed — on the dispatcher, whichever thread
+    /// asked — and runs the one-second clock only while a recording is running.
+    /// </summary>
+    private void Refresh()
+    {
+        if (_disposed)
+        {
+            return;
+        }
+
+        if (!_dispatcher.CheckAccess())
+        {
+            _dispatcher.BeginInvoke(Refresh);
+            return;
+        }
+
+        if (_agent.RecordingStartedAt is null)
+        {
+            _clock.Stop();
+        }
+        else if (!_clock.IsEnabled)
+        {
+            _clock.Start();
+        }
+
+        PropertyChanged?.Invoke(this, AllProperties);
+    }
+
     private void OnClockTick(object? sender, EventArgs e)
     {
         if (_agent.RecordingStartedAt is null)

@@ -86,7 +86,7 @@ internal static class StateIcons
             sizes.Add(new ValueTuple<int, byte[]>(size, RenderPng(state, size)));
         }
 
-        return IcoWriter.Build(new ReadOnlyListView<(int Size, byte[] Png)>(sizes));
+        return IcoWriter.Build(new System.Collections.ObjectModel.ReadOnlyCollection<(int Size, byte[] Png)>(sizes));
     }
 
     /// <summary>

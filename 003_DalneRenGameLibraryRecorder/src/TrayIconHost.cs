@@ -144,4 +144,26 @@ internal sealed partial class TrayIconHost : IDisposable
     {
         _currentIcon?.Dispose();
     }
+
+    /// <summary>The view model changed: the icon, tooltip and menu follow it.</summary>
+    private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (!_disposed)
+        {
+            _guard.Run("refresh the tray icon", Refresh);
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_disposed)
+        {
+            return;
+        }
+
+        _disposed = true;
+        _viewModel.PropertyChanged -= OnViewModelChanged;
+        _guard.Cleanup("dispose the taskbar icon", _icon.Dispose);
+        DisposeCurrentIcon();
+    }
 }
