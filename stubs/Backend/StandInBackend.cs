@@ -136,14 +136,13 @@ public sealed class StandInBackend : IAsyncDisposable
             });
         });
 
-        _app.MapPost(BasePath + "/sessions/{sessionId}/end", async (string sessionId, HttpRequest request) =>
+        _app.MapPost(BasePath + "/sessions/{sessionId}/end", (string sessionId, HttpRequest request) =>
         {
             if (!_sessions.TryGetValue(sessionId, out var session))
             {
                 return Error(404, "SESSION_NOT_FOUND", $"no session {sessionId}");
             }
 
-            session.EndBody = await ReadJsonAsync(request);
             lock (session)
             {
                 if (session.Status != "created")
@@ -314,7 +313,6 @@ public sealed class StandInBackend : IAsyncDisposable
         public int AppId { get; } = appId;
         public DateTimeOffset CreatedAt { get; } = createdAt;
         public string Status { get; set; } = "created";
-        public JsonNode? EndBody { get; set; }
         public string? VideoObjectPath { get; set; }
     }
 

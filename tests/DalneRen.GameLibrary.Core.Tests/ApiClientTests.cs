@@ -53,13 +53,12 @@ public sealed class ApiClientTests(StubBackendFixture backend) : IClassFixture<S
     }
 
     [Theory]
-    [InlineData("30", "12000", 30, 12_000_000)]
-    [InlineData("29.6", "0.5", 30, null)]
-    [InlineData("\"fast\"", "1e12", null, int.MaxValue)]
-    [InlineData("0", "\"2500\"", null, 2_500_000)]
-    public async Task Fps_and_kbps_bit_rate_are_read_leniently(string fps, string bitRate, int? expectedFps, int? expectedBitrate)
+    [InlineData(20001, "30", "12000", 30, 12_000_000)]
+    [InlineData(20002, "29.6", "0.5", 30, null)]
+    [InlineData(20003, "\"fast\"", "1e12", null, int.MaxValue)]
+    [InlineData(20004, "0", "\"2500\"", null, 2_500_000)]
+    public async Task Fps_and_kbps_bit_rate_are_read_leniently(int appId, string fps, string bitRate, int? expectedFps, int? expectedBitrate)
     {
-        var appId = 20000 + Math.Abs(HashCode.Combine(fps, bitRate) % 9999);
         var catalogue = Path.Combine(backend.DataDirectory, "apps.json");
         var apps = JsonNode.Parse(File.ReadAllText(catalogue))!.AsArray();
         apps.Add(JsonNode.Parse($"{{ \"appId\": {appId}, \"gameName\": \"Odd\", \"fps\": {fps}, \"bit_rate\": {bitRate} }}"));

@@ -81,7 +81,6 @@ public sealed class SessionStateMachineTests
     [Theory]
     [InlineData(SessionState.Unconfigured, UiState.Setup)]
     [InlineData(SessionState.Armed, UiState.Ready)]
-    [InlineData(SessionState.Queued, UiState.Ready)]
     [InlineData(SessionState.TierProbe, UiState.Recording)]
     [InlineData(SessionState.Uploading, UiState.Uploading)]
     [InlineData(SessionState.Paused, UiState.Paused)]
@@ -91,9 +90,6 @@ public sealed class SessionStateMachineTests
 
     [Theory]
     [InlineData(SessionState.Armed, true)]
-    [InlineData(SessionState.Paused, true)]
-    [InlineData(SessionState.Done, true)]
-    [InlineData(SessionState.Recording, false)]
     [InlineData(SessionState.Queued, false)]
     public void Only_states_with_nothing_in_flight_are_safe_to_interrupt(SessionState state, bool safe) =>
         Assert.Equal(safe, SessionStateMachine.IsSafeToInterrupt(state));

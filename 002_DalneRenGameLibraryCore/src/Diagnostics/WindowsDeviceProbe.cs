@@ -31,14 +31,12 @@ public static class WindowsDeviceProbe
         ArgumentException.ThrowIfNullOrWhiteSpace(deviceId);
         var log = logger ?? NullLogger.Instance;
 
-        var manufacturer = ReadMachineString(BiosKey, "SystemManufacturer", log);
         var totalMemory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
 
         return new DeviceInfo(
             Id: deviceId.Length > DeviceInfo.MaxIdLength ? deviceId[..DeviceInfo.MaxIdLength] : deviceId,
             Name: Environment.MachineName,
-            Brand: manufacturer,
-            Manufacturer: manufacturer,
+            Manufacturer: ReadMachineString(BiosKey, "SystemManufacturer", log),
             Model: ReadMachineString(BiosKey, "SystemProductName", log),
             OsVersion: RuntimeInformation.OSDescription,
             CpuType: ReadMachineString(ProcessorKey, "ProcessorNameString", log)
