@@ -43,9 +43,7 @@ internal sealed partial class RecorderAgent
             return;
         }
 
-        var now = DateTimeOffset.UtcNow;
-        foreach (var item in _queue.List().Where(item => item.IsEligibleForAutomaticUpload
-                     && UploadWorker.NextAction(item, now, Config.Upload.UrlExpiryMargin) != QueueAction.Park))
+        foreach (var item in _queue.List().Where(item => _uploads.HasActionableWork([item])))
         {
             _pendingUploads.Enqueue(item);
         }

@@ -104,7 +104,8 @@ public sealed class UpdateService
 
     /// <summary>
     /// Concludes an update the previous run started: running the pending version (or a later
-    /// one) means it applied; anything older is a failed attempt.
+    /// one) means it applied; anything older is a failed attempt. The caller saves the result
+    /// with the check's stamp.
     /// </summary>
     private UpdateState SettlePending(UpdateState state, AgentVersion running, int maxAttempts)
     {
@@ -127,7 +128,6 @@ public sealed class UpdateService
                 (state.IsBlocked(pending.Version) ? "; the version is now blocked" : string.Empty));
         }
 
-        _store.Save(state);
         return state;
     }
 
