@@ -38,14 +38,22 @@ internal sealed partial class RecorderAgent
     /// </summary>
     private async Task DrainQueueAsync()
     {
-        if (_draining || _disposed)
+        if (_disposed)
         {
             return;
         }
 
-        foreach (var item in _queue.List().Where(item => _uploads.HasActionableWork([item])))
+        // A chain already running takes what was queued since it began, each recording once.
+        var before = _pendingUploads.Count;
+        foreach (var item in _queue.List().Where(item => _uploads.HasActionableWork([item]) && _chainedUploadIds.Add(item.ProvisionalId)))
         {
             _pendingUploads.Enqueue(item);
+        }
+
+        if (_draining)
+        {
+            _uploadTotal += _pendingUploads.Count - before;
+            return;
         }
 
         if (_pendingUploads.Count == 0)
@@ -89,6 +97,7 @@ internal sealed partial class RecorderAgent
         finally
         {
             _pendingUploads.Clear();
+            _chainedUploadIds.Clear();
             _draining = false;
             UploadFraction = null;
             ApplyPendingApiBaseAddress();

@@ -51,6 +51,7 @@ internal sealed partial class RecorderAgent : IDisposable
     private readonly SessionStateMachine _machine;
     private readonly TargetWatcher _watcher;
     private readonly Queue<QueuedRecording> _pendingUploads = new();
+    private readonly HashSet<string> _chainedUploadIds = [];
 
     private D3DDeviceFactory? _devices;
     private RecordingSession? _session;

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DalneRen.GameLibrary.Core.Backend;
 using DalneRen.GameLibrary.Core.Upload;
 using static DalneRen.GameLibrary.Core.Tests.JobTests;
@@ -99,21 +101,35 @@ public sealed class UploadRulesTests(StubBackendFixture backend) : IClassFixture
         }
     }
 
-    [Fact]
+    [Fact(Timeout = 20000)]
     public async Task A_stalled_upload_fails_transiently_and_keeps_its_target()
     {
         using var api = backend.NewClient();
-        var (sessionId, target) = await EndedSessionAsync(api);
-        Queue(NewRecording(appId: 10001) with { SessionId = sessionId, UploadTarget = target });
-        using var stalling = new HttpClient(new StallingHandler());
-        using var worker = new UploadWorker(_queue, api, () => new DeviceInfo("device-1"), stalling,
-            stallTimeout: TimeSpan.FromMilliseconds(200));
+        var (sessionId, issued) = await EndedSessionAsync(api);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var accepted = listener.AcceptTcpClientAsync(); // accepts the PUT, then never reads a byte
+        var target = issued with { Url = $"http://{listener.LocalEndpoint}/objects/stalled" };
+        var file = Path.Combine(StubBackendFixture.TempDirectory(), "large.mp4");
+        File.WriteAllBytes(file, new byte[64 * 1024 * 1024]); // more than the socket buffers hold
+        var queued = _queue.Enqueue(file, NewRecording(appId: 10001) with { SessionId = sessionId, UploadTarget = target })!;
+        try
+        {
+            using var worker = new UploadWorker(_queue, api, () => new DeviceInfo("device-1"),
+                stallTimeout: TimeSpan.FromSeconds(1));
 
-        Assert.Equal(new DrainResult(0, 1, 0, 0), await worker.DrainAsync());
+            Assert.Equal(new DrainResult(0, 1, 0, 0), await worker.DrainAsync());
 
-        var failed = Assert.Single(_queue.List());
-        Assert.StartsWith("upload stalled", failed.LastError);
-        Assert.Equal(target, failed.UploadTarget);
+            var failed = Assert.Single(_queue.List());
+            Assert.StartsWith("upload stalled", failed.LastError);
+            Assert.Equal(target, failed.UploadTarget);
+        }
+        finally
+        {
+            File.Delete(queued.FilePath);
+            listener.Stop();
+            (await accepted).Dispose();
+        }
     }
 
     [Fact]
@@ -138,21 +154,5 @@ public sealed class UploadRulesTests(StubBackendFixture backend) : IClassFixture
 
         Assert.Equal(good.ProvisionalId, Assert.Single(_queue.List()).ProvisionalId);
         Assert.Single(Directory.GetFiles(_queue.CorruptDirectory));
-    }
-
-    /// <summary>A transport that accepts the PUT's headers, then never takes another byte.</summary>
-    private sealed class StallingHandler : HttpMessageHandler
-    {
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            await request.Content!.CopyToAsync(new StallingStream(), cancellationToken);
-            return new HttpResponseMessage(System.Net.HttpStatusCode.OK);
-        }
-    }
-
-    private sealed class StallingStream : MemoryStream
-    {
-        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) =>
-            await Task.Delay(Timeout.Infinite, cancellationToken);
     }
 }

@@ -5,7 +5,7 @@ namespace DalneRen.GameLibrary.Core.Upload;
 /// <summary>
 /// Streams a file as an HTTP body without buffering it, reporting the fraction sent after each
 /// chunk. A watchdog restarts with every chunk the transport takes; when no byte moves for the
-/// stall timeout the send is cancelled and <see cref="UploadStalledException"/> is thrown, so a
+/// stall timeout the send is abandoned and <see cref="UploadStalledException"/> is thrown, so a
 /// dead connection cannot pin the queue.
 /// </summary>
 public sealed class ProgressStreamContent : HttpContent
@@ -30,25 +30,25 @@ public sealed class ProgressStreamContent : HttpContent
 
     protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
     {
-        using var watchdog = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var buffer = new byte[ChunkSize];
         long sent = 0;
 
+        // The transport's body stream does not honour a write's token, so the watchdog stops
+        // waiting on the pending write instead; the exception ends the request.
         try
         {
             int read;
             while ((read = await _source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
             {
-                watchdog.CancelAfter(_stallTimeout);
-                await stream.WriteAsync(buffer.AsMemory(0, read), watchdog.Token).ConfigureAwait(false);
+                await stream.WriteAsync(buffer.AsMemory(0, read), cancellationToken).AsTask()
+                    .WaitAsync(_stallTimeout, cancellationToken).ConfigureAwait(false);
                 sent += read;
                 _progress(_length > 0 ? Math.Min(1d, (double)sent / _length) : 1d);
             }
 
-            watchdog.CancelAfter(_stallTimeout);
-            await stream.FlushAsync(watchdog.Token).ConfigureAwait(false);
+            await stream.FlushAsync(cancellationToken).WaitAsync(_stallTimeout, cancellationToken).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (watchdog.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+        catch (TimeoutException)
         {
             throw new UploadStalledException(
                 $"no byte moved for {_stallTimeout.TotalSeconds:F0}s after {sent} of {_length} bytes");
