@@ -87,16 +87,25 @@ internal sealed partial class RecorderAgent
 
     /// <summary>
     /// Sweeps the windows now, off the UI thread, so a game that is already running is picked up
-    /// without waiting for the watcher's next tick.
+    /// without waiting for the watcher's next tick. A window the watcher still holds with nothing
+    /// recording it is let go first, so the sweep acquires it afresh.
     /// </summary>
     private void ReacquireNow(string reason)
     {
         _logger.Debug(LogCategory, "looking for the game now: " + reason);
+        bool release = _session is null && _watcher.CurrentTarget is not null;
         _ = Task.Run(() => _guard.Run("sweep for the game: " + reason, () =>
         {
             if (!_disposed && _watcher.IsRunning)
             {
-                _watcher.PollOnce();
+                if (release)
+                {
+                    _watcher.Start(Config.Target, adoptRunning: true);
+                }
+                else
+                {
+                    _watcher.PollOnce();
+                }
             }
         }));
     }

@@ -62,8 +62,7 @@ public static class WindowsDeviceProbe
             var active = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(nic => nic.OperationalStatus == OperationalStatus.Up
                     && nic.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
-                .OrderByDescending(nic => nic.GetIPProperties().GatewayAddresses.Count > 0)
-                .FirstOrDefault();
+                .FirstOrDefault(nic => nic.GetIPProperties().GatewayAddresses.Count > 0);
 
             return active?.NetworkInterfaceType switch
             {

@@ -16,6 +16,4 @@ public enum UiState
 	Uploading,
 	Paused,
 	Error,
-	Stopped,
-	Busy,
 }
