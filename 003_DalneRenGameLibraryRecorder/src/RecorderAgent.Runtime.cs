@@ -87,13 +87,14 @@ internal sealed partial class RecorderAgent
 
     /// <summary>
     /// Sweeps the windows now, off the UI thread, so a game that is already running is picked up
-    /// without waiting for the watcher's next tick. A window the watcher still holds with nothing
-    /// recording it is let go first, so the sweep acquires it afresh.
+    /// without waiting for the watcher's next tick. With <paramref name="releaseHeldTarget"/>, a
+    /// window the watcher still holds with nothing recording it is let go first, so the sweep
+    /// acquires it afresh; a watcher just (re)started has announced whatever it holds.
     /// </summary>
-    private void ReacquireNow(string reason)
+    private void ReacquireNow(string reason, bool releaseHeldTarget = false)
     {
         _logger.Debug(LogCategory, "looking for the game now: " + reason);
-        bool release = _session is null && _watcher.CurrentTarget is not null;
+        bool release = releaseHeldTarget && _session is null && _watcher.CurrentTarget is not null;
         _ = Task.Run(() => _guard.Run("sweep for the game: " + reason, () =>
         {
             if (!_disposed && _watcher.IsRunning)

@@ -380,7 +380,7 @@ internal sealed partial class RecorderAgent : IDisposable
             _machine.Fire(SessionTrigger.Reset);
         }
 
-        ReacquireNow("an error was dismissed");
+        ReacquireNow("an error was dismissed", releaseHeldTarget: true);
         Raise();
     }
 
