@@ -490,6 +490,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
         _workEmail = string.Empty;
         _submitMessage = null;
         _submitFailed = false;
+        _lookupGeneration++; // an answer still in flight is for the cleared appId
+        _isLookingUp = false;
         _resolvedAppId = null;
         _isEditingSettings = false;
         _agent.ClearConfiguration();

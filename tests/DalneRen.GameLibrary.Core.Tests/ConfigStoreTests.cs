@@ -15,6 +15,7 @@ public sealed class ConfigStoreTests
         var config = store.Load();
 
         Assert.Null(config.AppId);
+        Assert.Equal(30, config.EffectiveFrameRate);
         Assert.False(File.Exists(store.FilePath));
         Assert.True(File.Exists(Path.Combine(_directory, "config.bad.20261201-100000.json")));
     }

@@ -42,6 +42,18 @@ public sealed class SessionStateMachineTests
     }
 
     [Fact]
+    public void An_observer_that_throws_does_not_keep_the_transition_from_the_others()
+    {
+        var machine = new SessionStateMachine();
+        var seen = new List<SessionState>();
+        machine.Transitioned += _ => throw new InvalidOperationException("observer fault");
+        machine.Transitioned += transition => seen.Add(transition.To);
+
+        Assert.True(machine.Fire(SessionTrigger.Configured).Accepted);
+        Assert.Equal([SessionState.Idle], seen);
+    }
+
+    [Fact]
     public void Unconfigured_accepts_only_configuration_and_signing_out_works_from_anywhere()
     {
         Assert.False(new SessionStateMachine().CanFire(SessionTrigger.Reset));

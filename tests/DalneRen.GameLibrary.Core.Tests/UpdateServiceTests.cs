@@ -1,3 +1,5 @@
+using DalneRen.GameLibrary.BackendStub;
+using DalneRen.GameLibrary.Core.Backend;
 using DalneRen.GameLibrary.Core.Configuration;
 using DalneRen.GameLibrary.Core.Update;
 
@@ -68,6 +70,22 @@ public sealed class UpdateServiceTests(StubBackendFixture backend) : IClassFixtu
         Assert.False((await NewService(directory, "1.1.0").CheckAsync()).Ready);
         Assert.Null(store.Load().Pending);
         Assert.Equal(0, store.Load().AttemptsFor("1.1.0"));
+    }
+
+    [Fact]
+    public async Task A_release_published_without_a_sha256_is_not_downloaded()
+    {
+        // The installer is added after the stand-in started, so the release it serves carries no hash.
+        var data = StubBackendFixture.TempDirectory();
+        File.Copy(Path.Combine(backend.DataDirectory, "release.json"), Path.Combine(data, "release.json"));
+        await using var stub = await StandInBackend.StartAsync(new StandInBackendOptions { DataDirectory = data });
+        File.Copy(Path.Combine(backend.DataDirectory, "recorder-setup-1.1.0.cmd"), Path.Combine(data, "recorder-setup-1.1.0.cmd"));
+        var directory = StubBackendFixture.TempDirectory();
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint == stub.Certificate.Thumbprint });
+        var service = new UpdateService(new GameLibraryApiClient(stub.HttpBaseAddress), directory, "1.0.0", () => new UpdateSettings(), http);
+
+        Assert.False((await service.CheckAsync()).Ready);
+        Assert.Empty(Directory.GetFiles(directory, "recorder-setup-*"));
     }
 
     [Theory]

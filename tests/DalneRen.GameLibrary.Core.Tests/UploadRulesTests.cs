@@ -101,8 +101,10 @@ public sealed class UploadRulesTests(StubBackendFixture backend) : IClassFixture
         }
     }
 
-    [Fact(Timeout = 20000)]
-    public async Task A_stalled_upload_fails_transiently_and_keeps_its_target()
+    [Theory(Timeout = 20000)]
+    [InlineData(1, 600, "upload stalled")]
+    [InlineData(600, 1, "the upload was still in progress after the configured maximum")]
+    public async Task A_stalled_or_overlong_upload_fails_transiently_and_keeps_its_target(int stallSeconds, int maxSeconds, string error)
     {
         using var api = backend.NewClient();
         var (sessionId, issued) = await EndedSessionAsync(api);
@@ -116,12 +118,12 @@ public sealed class UploadRulesTests(StubBackendFixture backend) : IClassFixture
         try
         {
             using var worker = new UploadWorker(_queue, api, () => new DeviceInfo("device-1"),
-                stallTimeout: TimeSpan.FromSeconds(1));
+                stallTimeout: TimeSpan.FromSeconds(stallSeconds), maxUploadDuration: TimeSpan.FromSeconds(maxSeconds));
 
             Assert.Equal(new DrainResult(0, 1, 0, 0), await worker.DrainAsync());
 
             var failed = Assert.Single(_queue.List());
-            Assert.StartsWith("upload stalled", failed.LastError);
+            Assert.StartsWith(error, failed.LastError);
             Assert.Equal(target, failed.UploadTarget);
         }
         finally
@@ -144,6 +146,17 @@ public sealed class UploadRulesTests(StubBackendFixture backend) : IClassFixture
         Assert.False(worker.HasActionableWork(_queue.List()));
         Assert.Equal(new DrainResult(2, 0, 0, 0), await worker.DrainAsync(trigger: DrainTrigger.Manual));
         Assert.Empty(_queue.List());
+    }
+
+    [Fact]
+    public void A_recording_whose_sidecar_cannot_be_written_stays_where_it_was()
+    {
+        var file = Path.Combine(StubBackendFixture.TempDirectory(), "clip.mp4");
+        File.WriteAllBytes(file, new byte[4096]);
+        Directory.CreateDirectory(Path.Combine(_queue.Directory, "unwritable.json.tmp")); // the sidecar's temp name is taken
+
+        Assert.Null(_queue.Enqueue(file, NewRecording(appId: 10001) with { ProvisionalId = "unwritable" }));
+        Assert.True(File.Exists(file));
     }
 
     [Fact]

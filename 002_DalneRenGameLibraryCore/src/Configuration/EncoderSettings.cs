@@ -7,7 +7,7 @@ public sealed record EncoderSettings
     public const int MinFrameRate = 1;
     public const int MaxFrameRate = 120;
 
-    public int TargetFrameRate { get; init; } = MinFrameRate;
+    public int TargetFrameRate { get; init; } = 30;
     public const int MinBitrate = 100_000;
     public const int MaxBitrate = 50_000_000;
 

@@ -97,7 +97,8 @@ public sealed class FileLogger : ILogger, IDisposable
         _buffer.AppendLine(line);
         _bufferedEntries++;
 
-        bool shouldFlush = level >= LogLevel.Error
+        bool shouldFlush = _disposed
+            || level >= LogLevel.Error
             || _bufferedEntries >= MaxBufferedEntries
             || (now - _lastFlush) >= _maxBufferAge;
 
@@ -238,7 +239,8 @@ public sealed class FileLogger : ILogger, IDisposable
         }
 
         _flushTimer?.Dispose();
-        Flush();
+        using Lock.Scope scope = _gate.EnterScope();
+        FlushLocked(_clock());
         _disposed = true;
     }
 }

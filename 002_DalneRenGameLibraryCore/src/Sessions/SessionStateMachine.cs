@@ -87,8 +87,11 @@ public sealed class SessionStateMachine
 
 		// An observer throwing must not unwind the caller, nor block the other
 		// observers queued behind it.
-		Guarded.Run(_logger, LogCategory, $"Transitioned observer for {transition}",
-			() => Transitioned?.Invoke(transition));
+		foreach (var observer in Transitioned?.GetInvocationList() ?? [])
+		{
+			Guarded.Run(_logger, LogCategory, $"Transitioned observer for {transition}",
+				() => ((Action<SessionTransition>)observer)(transition));
+		}
 		return transition;
 	}
 

@@ -127,6 +127,7 @@ public sealed class TargetWatcher : IDisposable
         {
             _logger.Error(LogCategory, $"refusing to watch on weak criteria ({criteria}); an executable name is required");
             using (_gate.EnterScope()) _epoch++;
+            Stop();
             return false;
         }
 

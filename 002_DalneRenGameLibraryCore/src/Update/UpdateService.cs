@@ -78,7 +78,12 @@ public sealed class UpdateService
             }
 
             var update = answer.Value!;
-            AgentVersion.TryParse(update.LatestVersion, out var latest);
+            if (!AgentVersion.TryParse(update.LatestVersion, out var latest))
+            {
+                _logger.Warning(LogCategory, $"the latest version '{update.LatestVersion}' is not plain numeric; not updating");
+                return UpdateReadiness.NotReady;
+            }
+
             if (latest.CompareTo(running) <= 0)
             {
                 _logger.Debug(LogCategory, $"up to date: running {_currentVersion}, {update}");
@@ -137,6 +142,12 @@ public sealed class UpdateService
     /// </summary>
     private async Task<string?> StageAsync(AgentUpdate update, CancellationToken cancellationToken)
     {
+        if (update.Sha256 is null)
+        {
+            _logger.Warning(LogCategory, $"the release {update.LatestVersion} carries no sha256, so its installer cannot be verified; not downloading it");
+            return null;
+        }
+
         var uri = new Uri(update.DownloadUrl!);
         var extension = Path.GetExtension(uri.AbsolutePath);
         var path = Path.Combine(_directory, $"recorder-setup-{update.LatestVersion}{(extension.Length > 0 ? extension : ".exe")}");
@@ -172,12 +183,12 @@ public sealed class UpdateService
         return path;
     }
 
-    /// <summary>True when no hash was given, or the file's SHA-256 equals it.</summary>
+    /// <summary>True only when a hash was given and the file's SHA-256 equals it.</summary>
     private static async Task<bool> VerifyAsync(string path, string? sha256, CancellationToken cancellationToken)
     {
         if (sha256 is null)
         {
-            return true;
+            return false;
         }
 
         await using var file = File.OpenRead(path);

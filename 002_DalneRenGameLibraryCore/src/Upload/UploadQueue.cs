@@ -49,7 +49,8 @@ public sealed class UploadQueue
       };
       if (!WriteSidecar(queued))
       {
-        _logger.Error(LogCategory, $"queued {provisionalId} but could not write its sidecar");
+        _logger.Error(LogCategory, $"could not write the sidecar for {provisionalId}; moving its recording back");
+        File.Move(destinationPath, sourceFilePath);
         return null;
       }
       _logger.Info(LogCategory, $"queued {queued}");

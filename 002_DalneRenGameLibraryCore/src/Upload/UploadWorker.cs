@@ -387,10 +387,12 @@ public sealed class UploadWorker : IDisposable
         // Bound the PUT by what the link actually allows, and never beyond
         // the configured maximum.
         var ceiling = target.ExpiresAt is { } expiry ? expiry - _clock() : _maxUploadDuration;
+        var boundByLink = target.ExpiresAt is not null;
 
         if (ceiling > _maxUploadDuration)
         {
             ceiling = _maxUploadDuration;
+            boundByLink = false;
         }
 
         if (ceiling <= TimeSpan.Zero)
@@ -444,6 +446,12 @@ public sealed class UploadWorker : IDisposable
             // A genuine shutdown, not a timeout: surface a failure rather than
             // pretending success, and leave the item queued for next time.
             return (item, ItemOutcome.Failed);
+        }
+        catch (OperationCanceledException) when (linked.IsCancellationRequested && !boundByLink)
+        {
+            // The configured maximum, not the link: it is still good, so the item keeps it.
+            return (Fail(item, $"the upload was still in progress after the configured maximum of "
+                + $"{ceiling.TotalMinutes:F0} min", transient: true), ItemOutcome.Failed);
         }
         catch (OperationCanceledException) when (linked.IsCancellationRequested)
         {
