@@ -20,10 +20,13 @@ public sealed class StubBackendFixture : IAsyncLifetime
     public GameLibraryApiClient NewClient() => new(Stub.HttpBaseAddress);
 
     /// <summary>A client that trusts only the stand-in's own certificate, for the https downloads.</summary>
-    public HttpClient NewTrustingHttpClient() => new(new HttpClientHandler
+    public HttpClient NewTrustingHttpClient() => TrustingHttpClient(Stub);
+
+    /// <summary>A client that trusts only <paramref name="stub"/>'s own certificate.</summary>
+    public static HttpClient TrustingHttpClient(StandInBackend stub) => new(new HttpClientHandler
     {
         ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
-            certificate?.Thumbprint == Stub.Certificate.Thumbprint,
+            certificate?.Thumbprint == stub.Certificate.Thumbprint,
     });
 
     public static string TempDirectory()

@@ -81,7 +81,7 @@ public sealed class UpdateServiceTests(StubBackendFixture backend) : IClassFixtu
         await using var stub = await StandInBackend.StartAsync(new StandInBackendOptions { DataDirectory = data });
         File.Copy(Path.Combine(backend.DataDirectory, "recorder-setup-1.1.0.cmd"), Path.Combine(data, "recorder-setup-1.1.0.cmd"));
         var directory = StubBackendFixture.TempDirectory();
-        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint == stub.Certificate.Thumbprint });
+        using var http = StubBackendFixture.TrustingHttpClient(stub);
         var service = new UpdateService(new GameLibraryApiClient(stub.HttpBaseAddress), directory, "1.0.0", () => new UpdateSettings(), http);
 
         Assert.False((await service.CheckAsync()).Ready);

@@ -183,14 +183,9 @@ public sealed class UpdateService
         return path;
     }
 
-    /// <summary>True only when a hash was given and the file's SHA-256 equals it.</summary>
-    private static async Task<bool> VerifyAsync(string path, string? sha256, CancellationToken cancellationToken)
+    /// <summary>True when the file's SHA-256 equals <paramref name="sha256"/>.</summary>
+    private static async Task<bool> VerifyAsync(string path, string sha256, CancellationToken cancellationToken)
     {
-        if (sha256 is null)
-        {
-            return false;
-        }
-
         await using var file = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(file, cancellationToken).ConfigureAwait(false);
         return string.Equals(Convert.ToHexString(hash), sha256, StringComparison.OrdinalIgnoreCase);
