@@ -49,13 +49,13 @@ public sealed partial record AppConfig
     /// <summary>
     /// When true (the default), recording an app that's already running right now should
     /// treat its process as already started - re-baselining a log the game wrote during a
-    /// previous run rather than dropping those events, per spec §6.1.
+    /// previous run rather than dropping those events.
     /// </summary>
     public bool AdoptRunningTarget { get; init; } = true;
 
     /// <summary>
     /// When true, keep the local .mp4 after its coverage entry is ingested into the
-    /// uploader's durable queue - see spec §9.5.
+    /// uploader's durable queue.
     /// </summary>
     public bool KeepLocalCopies { get; init; }
 

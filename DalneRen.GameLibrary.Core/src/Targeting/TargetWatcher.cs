@@ -4,21 +4,21 @@ using DalneRen.GameLibrary.Core.Diagnostics;
 namespace DalneRen.GameLibrary.Core.Targeting;
 
 /// <summary>
-/// Finds a playable window (<c>design.md</c> §7, ADR §4.2) by polling a snapshot of the window list
-/// on a timer - never by subscribing to a window-creation event, which <c>notes.md</c> #4 measured
-/// at about 31 % of launches as missed or delayed. The watcher decides which window the platform
-/// layer should open a session on, and then watches whether the hold breaks (<c>design.md</c> §8.2).
+/// Finds a playable window by polling a snapshot of the window list on a timer - never by
+/// subscribing to a window-creation event, which was measured to miss or delay about 31 % of
+/// launches. The watcher decides which window the platform
+/// layer should open a session on, and then watches whether the hold breaks.
 ///
-/// <para>Threading: one watcher polls on one thread with no overlapping sweep (ADR §6.1 budget point
-/// 4); <see cref="CurrentTarget"/> and <see cref="Start"/> may be called from any thread. Events are
+/// <para>Threading: one watcher polls on one thread with no overlapping sweep;
+/// <see cref="CurrentTarget"/> and <see cref="Start"/> may be called from any thread. Events are
 /// raised with no watcher lock held, and may arrive on the watcher's thread.</para>
 ///
 /// <para>Error boundaries: a sweep that cannot be read (as a process lost elevation, for instance)
 /// produces no verdict and changes nothing; a subscriber that throws is logged and the sweep
 /// continues - this method is reachable from the timer callback, which must not leak an exception.</para>
 ///
-/// <para>Cloaked ("another desktop") windows - <c>notes.md</c> #2, which records apps that stop
-/// rendering to a Virtual Desktop they are merely outside of, and <c>design.md</c> §8.5 - are surfaced
+/// <para>Cloaked ("another desktop") windows - apps stop rendering to a Virtual Desktop they are
+/// merely outside of - are surfaced
 /// by <see cref="WindowInfo.IsCloaked"/> rather than filtered out of the snapshot: the set is the same
 /// one used for diagnostics, and <see cref="WindowSelector"/> is what excludes them from selection.</para>
 /// </summary>
@@ -81,7 +81,7 @@ public sealed class TargetWatcher : IDisposable
 
     /// <summary>
     /// <see langword="true"/> while the held window is still present but cannot be captured -
-    /// hidden, minimized or cloaked (<c>design.md</c> §8.5).
+    /// hidden, minimized or cloaked.
     /// </summary>
     public bool IsTargetDormant
     {
@@ -116,7 +116,7 @@ public sealed class TargetWatcher : IDisposable
     /// </summary>
     /// <returns>
     /// <see langword="false"/> (and nothing is watched) for <see cref="TargetCriteria.IsStrong">weak
-    /// criteria</see> - a process name is required (<c>design.md</c> §8.8).
+    /// criteria</see> - a process name is required.
     /// </returns>
     public bool Start(TargetCriteria criteria, bool adoptRunning = true)
     {
@@ -140,7 +140,7 @@ public sealed class TargetWatcher : IDisposable
             _dormantReason = null;
             replacedHeldTarget = previous is not null;
             // Queued, not fired, while the gate is held: a synchronous `TargetLost` here would block
-            // everything `CurrentTarget` needs on a subscriber's work (ADR §6.2).
+            // everything `CurrentTarget` needs on a subscriber's work.
             if (previous is not null)
             {
                 _pending.Enqueue(new PendingEvent(PendingEventKind.Lost, previous, "the watcher was re-configured for a different target"));
@@ -337,7 +337,7 @@ public sealed class TargetWatcher : IDisposable
 
         if (goneDormant is not null)
         {
-            _logger.Info(LogCategory, $"target is {goneDormant} but still present; holding the session open and letting frames stop (ADR §4.1)");
+            _logger.Info(LogCategory, $"target is {goneDormant} but still present; holding the session open and letting frames stop");
         }
 
         if (skip is not null)

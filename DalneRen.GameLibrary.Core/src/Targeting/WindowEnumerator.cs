@@ -9,9 +9,9 @@ using Windows.Win32.System.Threading;
 namespace DalneRen.GameLibrary.Core.Targeting;
 
 /// <summary>
-/// Takes a point-in-time snapshot of the desktop's top-level windows (<c>design.md</c> §7). This is
-/// polling, deliberately: window-creation events were measured at 31 % missed or delayed launches
-/// (<c>notes.md</c> #4) and would produce phantom captures. Windows Graphics Capture works on an HWND
+/// Takes a point-in-time snapshot of the desktop's top-level windows. This is polling,
+/// deliberately: window-creation events were measured at 31 % missed or delayed launches and
+/// would produce phantom captures. Windows Graphics Capture works on an HWND
 /// however it was acquired, so the method is free.
 /// </summary>
 public static class WindowEnumerator
@@ -25,7 +25,7 @@ public static class WindowEnumerator
     /// <summary>
     /// Every visible-or-not top-level window, in Z-order (front to back) as the desktop reports it.
     /// Cloaked and minimized windows are included and marked, so the difference between "not open
-    /// yet" and "on another desktop" is answerable (<c>notes.md</c> #2).
+    /// yet" and "on another desktop" is answerable.
     /// </summary>
     public static IReadOnlyList<WindowInfo> Snapshot()
     {
@@ -136,7 +136,7 @@ public static class WindowEnumerator
     /// <summary>
     /// The running executable's file name (for example <c>Monster Hunter Wilds.exe</c>), or
     /// <see langword="null"/> when the process cannot be opened - protected and elevated processes
-    /// commonly deny read access to a non-elevated caller (<c>design.md</c> §16.1).
+    /// commonly deny read access to a non-elevated caller.
     /// </summary>
     private static string? TryGetExecutableName(uint processId)
     {

@@ -1,12 +1,12 @@
 namespace DalneRen.GameLibrary.Core.Targeting;
 
 /// <summary>
-/// One top-level window observed in a polling snapshot (<c>design.md</c> §7). Carries only what the
+/// One top-level window observed in a polling snapshot. Carries only what the
 /// selection and restore logic needs; the HWND itself is confined to the platform layer.
 ///
 /// <para><b>Why multiple signals and not one:</b> Monster Hunter Wilds spawns three windows with the
-/// same process, two of which are <c>"Monster Hunter: World"</c>, 200x200, meant for the Steam overlay
-/// (<c>notes.md</c> #1). Process name is the primary discriminator and the window list is not one -
+/// same process, two of which are <c>"Monster Hunter: World"</c>, 200x200, meant for the Steam overlay.
+/// Process name is the primary discriminator and the window list is not one -
 /// <see cref="ExecutableName"/> exists for named-profile matching, and <see cref="ProcessId"/> plus
 /// <see cref="ClientPixelCount"/> resolve ambiguity inside it.</para>
 /// </summary>
@@ -22,13 +22,13 @@ public sealed record WindowInfo(
     bool IsCloaked)
 {
     /// <summary>
-    /// Client (restored) area in pixels, the capture size the scaler is fitted to (<c>notes.md</c> #1).
+    /// Client (restored) area in pixels, the capture size the scaler is fitted to.
     /// </summary>
     public long ClientPixelCount => (long)ClientArea.Width * ClientArea.Height;
 
     /// <summary>
     /// Whether this window can produce frames: shown, not minimized, not cloaked, non-zero client
-    /// area (<c>design.md</c> §8.5). Cloaked windows are excluded because composition stops for them.
+    /// area. Cloaked windows are excluded because composition stops for them.
     /// </summary>
     public bool IsViableTarget =>
         IsVisible &&
@@ -38,7 +38,7 @@ public sealed record WindowInfo(
         ClientArea.Height > 0;
 
     /// <summary>
-    /// Why this window cannot produce frames as it stands (<c>design.md</c> §8.5), or
+    /// Why this window cannot produce frames as it stands, or
     /// <see langword="null"/> when <see cref="IsViableTarget"/>. A single reason is reported in a fixed
     /// precedence - hidden, then minimized, then cloaked, then zero-sized - because that is how a
     /// reader will act on it; <see cref="IsViableTarget"/> remains the authority.
