@@ -333,7 +333,7 @@ public sealed class GameLibraryApiClient : IDisposable
     /// <summary>
     /// Reads `bit_rate`, which is sent in kbps: exactly the same shape as
     /// <see cref="ReadFrameRate"/>, only scaled from kbps to bits per second
-    /// (the units <see cref="AppDetails.BitrateBitsPerSecond"/> and
+    /// (the units <see cref="AppDetails.Bitrate"/> and
     /// <see cref="SessionStartInfo"/> both carry).
     /// </summary>
     private static int? ReadBitrate(JsonNode? node)
@@ -476,7 +476,7 @@ public sealed class GameLibraryApiClient : IDisposable
     /// <summary>
     /// Fetches the agent's own latest release metadata for <paramref name="os"/>.
     ///
-    /// Returns <see cref="ApiErrorKind.Permanent"/> when the response names a
+    /// Returns a <see cref="ApiResults.Permanent{T}"/> failure when the response names a
     /// version, download URL or hash this agent cannot safely act on; request
     /// failures come back as results rather than exceptions.
     /// </summary>

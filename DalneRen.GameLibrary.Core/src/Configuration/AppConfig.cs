@@ -7,7 +7,7 @@ namespace DalneRen.GameLibrary.Core.Configuration;
 /// The whole user-facing state DalneRen.GameLibrary keeps on the device -
 /// everything is nullable / defaulted so a partially-configured install is
 /// expected rather than an error. It combines what the backend resolves
-/// (<c>appId</c> + <c>appDetails</c> from <c>GET /api/sdk/apps/resolve</c>), what the user
+/// (<c>appId</c> + <c>appDetails</c> from <c>GET /api/v1/game-library/apps/{appId}</c>), what the user
 /// configures manually (<c>manualTarget</c>), the recording/upload settings, the profile's
 /// work email, and the backend connection and update settings (<see cref="Backend"/>,
 /// <see cref="Update"/>).
@@ -18,8 +18,8 @@ namespace DalneRen.GameLibrary.Core.Configuration;
 public sealed partial record AppConfig
 {
     /// <summary>
-    /// The current <c>modulotron-config.json</c> schema. Bump alongside a
-    /// <c>ConfigMigrations</c> entry whenever the shape changes.
+    /// The current <c>config.json</c> schema. Bump alongside a migration in
+    /// <see cref="ConfigStore.Load"/> whenever the shape changes.
     /// </summary>
     public static int CurrentSchemaVersion => 2;
 
@@ -212,7 +212,7 @@ public sealed record ManualTargetOverride(
 }
 
 /// <summary>
-/// A snapshot of the launcher's <c>GET /api/sdk/apps/resolve</c> response, trimmed to just
+/// A snapshot of the backend's <c>GET /api/v1/game-library/apps/{appId}</c> response, trimmed to just
 /// what the recorder uses. <see cref="GameName"/> is the canonical backend name, surfaced
 /// in the dashboard.
 /// <see cref="Fps"/> and <see cref="Bitrate"/> are optional per-game encoder defaults the

@@ -4,7 +4,7 @@ namespace DalneRen.GameLibrary.Core.Configuration;
 
 public sealed record UploadSettings
 {
-    // Headroom added to a webfile expiry deadline before the worker commits to starting
+    // Headroom added to a pre-signed URL's expiry before the worker commits to starting
     // a backend-URL upload, so the URL can't lapse mid-transfer.
     public TimeSpan UrlExpiryMargin { get; init; } = TimeSpan.FromMinutes(5);
 

@@ -52,7 +52,7 @@ public sealed record UpdateState
     public UpdateState WithPending(string version, DateTimeOffset now) =>
         this with { Pending = new PendingUpdate(version, now) };
 
-    /// <summary>A completed install (or one that found nothing to do): the game is settled on this version,
+    /// <summary>A completed install (or one that found nothing to do): the agent is settled on this version,
     /// so the pending marker is cleared and this version's retry count reads the same as "never attempted".</summary>
     public UpdateState WithApplied(string version)
     {
