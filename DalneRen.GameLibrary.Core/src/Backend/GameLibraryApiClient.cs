@@ -215,7 +215,7 @@ public sealed class GameLibraryApiClient : IDisposable
         Put(payload, "agentVersion", info.AgentVersion);
         body["extraPayload"] = payload;
 
-        const string path = "/api/v1/game-library/sessions";
+        const string path = $"{BasePath}/sessions";
         return await SendAsync(HttpMethod.Post, path, body, root =>
         {
             var data = root?["data"];
@@ -376,8 +376,7 @@ public sealed class GameLibraryApiClient : IDisposable
 
         // Clamp before the cast: an out-of-range `(int)double` has no
         // meaningful result.
-        const double maxInt = int.MaxValue;
-        return (int)Math.Round(Math.Min(scaled, maxInt));
+        return (int)Math.Round(Math.Min(scaled, int.MaxValue));
     }
 
     // ----- POST /game-library/sessions/{sessionId}/end ----------------------
@@ -486,7 +485,7 @@ public sealed class GameLibraryApiClient : IDisposable
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(os);
 
-        var path = $"/api/v1/game-library/get-version-details?os={Uri.EscapeDataString(os)}";
+        var path = $"{BasePath}/get-version-details?os={Uri.EscapeDataString(os)}";
         return await SendAsync(HttpMethod.Get, path, body: null, root =>
         {
             var data = root?["data"] ?? root;

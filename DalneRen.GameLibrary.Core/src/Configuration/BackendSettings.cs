@@ -5,12 +5,7 @@ namespace DalneRen.GameLibrary.Core.Configuration;
 
 public sealed record BackendSettings
 {
-    private readonly string _baseAddress;
-    public string BaseAddress
-    {
-        get => _baseAddress;
-        init => _baseAddress = value;
-    }
+    public string BaseAddress { get; init; }
 
     public bool IsMainlandChina { get; init; }
 

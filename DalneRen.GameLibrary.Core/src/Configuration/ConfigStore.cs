@@ -122,7 +122,7 @@ public sealed class ConfigStore
     /// </summary>
     public bool Save(AppConfig config)
     {
-        ArgumentNullException.ThrowIfNull(config, LogCategory);
+        ArgumentNullException.ThrowIfNull(config);
 
         var path = FilePath;
         var temporary = path + ".tmp";

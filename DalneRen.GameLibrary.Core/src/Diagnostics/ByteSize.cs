@@ -33,7 +33,7 @@ public static class ByteSize
 
 		if (clamped >= BytesPerMegabyte)
 		{
-			return string.Create(CultureInfo.InvariantCulture, $"{clamped / 1024.0 / 1024.0:F1}{separator}MB");
+			return string.Create(CultureInfo.InvariantCulture, $"{clamped / (double)BytesPerMegabyte:F1}{separator}MB");
 		}
 
 		return string.Create(CultureInfo.InvariantCulture, $"{clamped / 1024}{separator}KB");

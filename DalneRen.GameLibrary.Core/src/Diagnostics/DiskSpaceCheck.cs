@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace DalneRen.GameLibrary.Core.Diagnostics;
 
 public sealed record DiskSpaceVerdict(
@@ -76,7 +74,7 @@ public static class DiskSpaceCheck
                 bytesPerSecond,
                 assumedDuration,
                 headroomBytes,
-                exception.Message.ToString(CultureInfo.InvariantCulture),
+                exception.Message,
                 logger);
         }
     }

@@ -109,13 +109,12 @@ public sealed class UploadQueue
     }
     else if (moveKeptRecordingTo != null)
     {
-      var keepDirectory = moveKeptRecordingTo;
       Guarded.Cleanup(_logger, LogCategory, $"move kept recording for {record.ProvisionalId}", () =>
       {
         if (!File.Exists(record.FilePath))
           return;
-        System.IO.Directory.CreateDirectory(keepDirectory);
-        var destination = Path.Combine(keepDirectory, Path.GetFileName(record.FilePath));
+        System.IO.Directory.CreateDirectory(moveKeptRecordingTo);
+        var destination = Path.Combine(moveKeptRecordingTo, Path.GetFileName(record.FilePath));
         File.Move(record.FilePath, destination, overwrite: true);
         keptAt = destination;
       });

@@ -457,8 +457,7 @@ public sealed class UploadWorker : IDisposable
         {
             // Our ceiling, not the caller's: HttpClient abandoned the PUT when
             // the pre-signed URL expired with the file still in flight.
-            var minutes = ceiling.TotalMinutes;
-            return (Fail(item, $"the pre-signed URL expired after {minutes:F0}"
+            return (Fail(item, $"the pre-signed URL expired after {ceiling.TotalMinutes:F0}"
                     + $" min with the upload still in progress; {item.DescribeSize()} was too large to "
                     + "send in the window the backend allowed", transient: true)
                 with { UploadTarget = null }, ItemOutcome.Failed);
