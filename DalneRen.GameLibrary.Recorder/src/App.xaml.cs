@@ -226,7 +226,7 @@ public partial class App : Application
     {
         _logger.Error(
             LogCategory,
-            @"unhandled exception on the dispatcher: " + DalneRen.GameLibrary.Core.Diagnostics.Hresult.Describe(e.Exception),
+            @"unhandled exception on the dispatcher: " + Hresult.Describe(e.Exception),
             e.Exception);
         _logger.Flush();
 
@@ -265,7 +265,7 @@ public partial class App : Application
             LogCategory,
             $"FATAL unhandled exception, terminating={e.IsTerminating}: " +
             (exception is not null
-                ? DalneRen.GameLibrary.Core.Diagnostics.Hresult.Describe(exception)
+                ? Hresult.Describe(exception)
                 : e.ExceptionObject?.ToString() ?? "(no exception object)"),
             exception);
 
@@ -279,7 +279,7 @@ public partial class App : Application
     {
         _logger.Error(
             LogCategory,
-            @"unobserved task exception: " + DalneRen.GameLibrary.Core.Diagnostics.Hresult.Describe(e.Exception),
+            @"unobserved task exception: " + Hresult.Describe(e.Exception),
             e.Exception);
 
         _logger.Flush();
@@ -321,7 +321,7 @@ public partial class App : Application
             {
                 _logger.Info(
                     LogCategory,
-                    @"the agent is already running (mutex Global\6Labs.GameLibrary.Recorder " +
+                    $"the agent is already running (mutex {SingleInstanceMutexName} " +
                     "is held); surfacing that instance and exiting");
             }
 

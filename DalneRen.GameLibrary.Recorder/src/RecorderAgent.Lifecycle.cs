@@ -94,16 +94,16 @@ internal sealed partial class RecorderAgent
         var target = details.WindowsTarget?.ToCriteria()
             ?? new TargetCriteria(ProcessName: null, TitlePattern: null);
 
-        bool settingsChanged =
+        bool targetChanged =
             previous?.Target != target
             || previous?.LauncherProcessName != details.WindowsTarget?.LauncherProcessName;
-        bool settingValuesChanged =
+        bool otherDetailsChanged =
             previous?.Fps != details.Fps
             || previous?.Bitrate != details.Bitrate
             || previous?.GameName != details.GameName
             || previous?.DeveloperName != details.DeveloperName
             || previous?.GameId != details.GameId;
-        bool changed = settingsChanged || settingValuesChanged;
+        bool changed = targetChanged || otherDetailsChanged;
 
         if (!changed)
         {
@@ -140,7 +140,7 @@ internal sealed partial class RecorderAgent
                                       "it applies from the next recording");
         }
 
-        if (settingsChanged)
+        if (targetChanged)
         {
             _logger.Info(LogCategory, $"appId {details.AppId} changed its Windows target to {target}");
             ApplyConfiguration();

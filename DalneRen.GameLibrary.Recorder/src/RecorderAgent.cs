@@ -493,13 +493,13 @@ internal sealed partial class RecorderAgent : IDisposable
     }
 
     /// <summary>
-    /// Ends a manual "Stop &amp; upload": the agent is re-armed unless something left it outside Idle.
+    /// Ends a manual "Stop &amp; upload": the agent is re-armed unless something left it outside Armed.
     /// </summary>
     private void SettleUpload()
     {
         ReleaseQueuedSession();
 
-        // Whatever put the machine outside Idle stays on screen rather than being replaced.
+        // Whatever put the machine outside Armed stays on screen rather than being replaced.
         if (_machine.State != SessionState.Armed)
         {
             _logger.Warning(LogCategory,
@@ -715,7 +715,7 @@ internal sealed partial class RecorderAgent : IDisposable
     /// <remarks>
     /// Every failure only logs: a recording whose session never opens gets one when it uploads.
     /// </remarks>
-    private async System.Threading.Tasks.Task ReportSessionStartedAsync(
+    private async Task ReportSessionStartedAsync(
         LiveSessionId liveSessionId, string provisionalId, AppConfig config, string? targetAppVersion)
     {
         CancellationToken shutdown = _shutdown.Token;
@@ -772,7 +772,7 @@ internal sealed partial class RecorderAgent : IDisposable
     /// <remarks>
     /// Best effort: without it the session would stay open until the backend reaps it.
     /// </remarks>
-    private async System.Threading.Tasks.Task CloseDiscardedBackendSessionAsync(
+    private async Task CloseDiscardedBackendSessionAsync(
         string sessionId, string provisionalId, SessionOutcome outcome)
     {
         CancellationToken cancellation = _shutdown.Token;
@@ -919,7 +919,7 @@ internal sealed partial class RecorderAgent : IDisposable
         });
     }
 
-    /// <summary>Leaves ReadyToUpload once the session's file has been handed on.</summary>
+    /// <summary>Leaves Queued once the session's file has been handed on.</summary>
     private void ReleaseQueuedSession()
     {
         if (_machine.State == SessionState.Queued)

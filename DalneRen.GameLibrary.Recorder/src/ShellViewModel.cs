@@ -387,12 +387,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
 
         // Anything after this point is a definite problem rather than a candidate forming:
         var digitsOnly = text.All(char.IsAsciiDigit);
-        if (digitsOnly && text.Length < 5)
+        if (digitsOnly && text.Length < AppIdLength)
         {
             return; // Probably not finished typing yet, so nothing to say about it.
         }
 
-        if (!digitsOnly || text.Length != 5)
+        if (!digitsOnly || text.Length != AppIdLength)
         {
             _submitMessage = AppId_NotRecognized;
             _submitFailed = true;
@@ -444,7 +444,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged, IDisposable
     private int? CurrentAppId()
     {
         var text = _appIdText.Trim();
-        return text.Length == 5 && text.All(char.IsAsciiDigit)
+        return text.Length == AppIdLength && text.All(char.IsAsciiDigit)
                && int.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var validated)
             ? validated
             : null;

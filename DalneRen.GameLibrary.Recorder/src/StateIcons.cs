@@ -83,7 +83,7 @@ internal static class StateIcons
         List<(int Size, byte[] Png)> sizes = [];
         foreach (int size in Sizes)
         {
-            sizes.Add(new ValueTuple<int, byte[]>(size, RenderPng(state, size)));
+            sizes.Add((size, RenderPng(state, size)));
         }
 
         return IcoWriter.Build(new System.Collections.ObjectModel.ReadOnlyCollection<(int Size, byte[] Png)>(sizes));
