@@ -212,7 +212,7 @@ public sealed class TargetWatcher : IDisposable
     private void Sweep()
     {
         string? goneDormant = null;
-        string? skip = null;
+        string? noLongerDormant = null;
 
         using (_sweepGate.EnterScope())
         {
@@ -309,7 +309,7 @@ public sealed class TargetWatcher : IDisposable
                 }
                 else if (_dormantReason is not null)
                 {
-                    skip = lost is null ? _dormantReason : null;
+                    noLongerDormant = lost is null ? _dormantReason : null;
                     _dormantReason = null;
                 }
 
@@ -340,9 +340,9 @@ public sealed class TargetWatcher : IDisposable
             _logger.Info(LogCategory, $"target is {goneDormant} but still present; holding the session open and letting frames stop");
         }
 
-        if (skip is not null)
+        if (noLongerDormant is not null)
         {
-            _logger.Info(LogCategory, $"target is no longer {skip}; frames should resume");
+            _logger.Info(LogCategory, $"target is no longer {noLongerDormant}; frames should resume");
         }
 
         DrainPending();
